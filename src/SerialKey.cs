@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using System.Net;
 using System.Data;
 using System.Data.SqlClient;
+using System.Configuration;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
@@ -15,7 +16,7 @@ namespace Delta_SerialGenerator
     public class SerialKey
     {
 
-        SqlConnection cn = new SqlConnection("Data Source=203.0.113.10;Initial Catalog=Sample_Licensing;User ID=<db-user>; password=<db-password>");
+        SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["Sample_Licensing"].ConnectionString);
 
         public string ActivatedKey = "XXXXX-XXXXX-XXXXX-XXXXX-XXXXX";
         public string ActivationDate = "";

@@ -1,4 +1,7 @@
 using System;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using Delta_SerialGenerator;
 using Microsoft.Win32;
 using Xunit;
@@ -82,6 +85,34 @@ namespace Delta_SerialGenerator.Tests
                 Assert.Equal("You Licence Is Expired On 12 days", key.Description);
             }
             finally { Delete("TestSetdata"); }
+        }
+    
+        [Fact]
+        public void RenewRefusesAKeyTheServerDoesNotHold()
+        {
+            try { LicensingServer.Program.Listen(); }
+            catch (SocketException) { } // the stand-in runs already
+            string shown = null;
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    shown = (string)text?.GetValue(form) ?? shown;
+                }
+                if (shown != null) Application.OpenForms[0].Close();
+            };
+            SerialKey key = new SerialKey();
+            try
+            {
+                timer.Start();
+                key.Renew("QWER1-ASDF2-ZXCV3-TYUI4-GHJK5", "TestRenew");
+                timer.Stop();
+                Assert.Equal("Invalid Serial Key", shown);
+                Assert.True(key.IsExpire("TestRenew"));
+            }
+            finally { Delete("TestRenew"); }
         }
     }
 }
