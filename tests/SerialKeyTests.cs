@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
-using Delta_SerialGenerator;
 using Microsoft.Win32;
 using Xunit;
 
@@ -48,6 +47,8 @@ namespace Delta_SerialGenerator.Tests
                 Store("TestIsExpire", Today(0), "5");
                 Assert.False(key.IsExpire("TestIsExpire"));
                 Store("TestIsExpire", Today(0), "0");
+                Assert.True(key.IsExpire("TestIsExpire"));
+                Store("TestIsExpire", "no date", "5");
                 Assert.True(key.IsExpire("TestIsExpire"));
             }
             finally { Delete("TestIsExpire"); }
