@@ -87,7 +87,7 @@ namespace Delta_SerialGenerator.Tests
             }
             finally { Delete("TestSetdata"); }
         }
-    
+
         [Fact]
         public void RenewRefusesAKeyTheServerDoesNotHold()
         {
@@ -100,9 +100,11 @@ namespace Delta_SerialGenerator.Tests
                 foreach (Form form in Application.OpenForms)
                 {
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                    shown = (string)text?.GetValue(form) ?? shown;
+                    if (text == null) continue;
+                    shown = (string)text.GetValue(form);
+                    form.Close();
+                    break;
                 }
-                if (shown != null) Application.OpenForms[0].Close();
             };
             SerialKey key = new SerialKey();
             try
